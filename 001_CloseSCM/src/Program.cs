@@ -1,0 +1,75 @@
+using System;
+using Microsoft.Win32;
+using System.Diagnostics;
+using System.Management;
+using System.Windows.Forms;
+namespace CloseSCM
+{
+    class Program
+    {
+        static void Main(string[] args)
+        {
+            try
+            {
+                if (args.Length > 0)
+                {
+                    //close program
+                    Process[] myproc = Process.GetProcesses();
+                    foreach (Process proc in myproc) { if (proc.ProcessName == "SCM") { proc.CloseMainWindow(); proc.Kill(); } }
+                    if (args[0] == "-install")
+                    {
+                        //fix service
+                        if (Registry.GetValue(@"HKEY_LOCAL_MACHINE\SYSTEM\CurrentControlSet\Services\Micro Star SCM", "ImagePath", null) != null)
+                        {
+                            var dir = Registry.GetValue(@"HKEY_LOCAL_MACHINE\SYSTEM\CurrentControlSet\Services\Micro Star SCM", "ImagePath", null).ToString();
+                            if (dir.Substring(0, 1) != "\"")
+                            {
+                                dir = "\"" + dir;
+                            }
+                            if (dir.Substring(dir.Length - 1, 1) != "\"")
+                            {
+                                dir += "\"";
+                            }
+                            Registry.SetValue(@"HKEY_LOCAL_MACHINE\SYSTEM\CurrentControlSet\Services\Micro Star SCM", "ImagePath", dir, RegistryValueKind.String);
+                        }
+
+                        //add startup
+                        Registry.SetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows\CurrentVersion\Run", "SCM", Application.StartupPath + @"\SCM.exe", RegistryValueKind.String);
+                    }
+                    else if (args[0] == "-remove" && Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows\CurrentVersion\Setup\State", "ImageState", "").ToString() == "IMAGE_STATE_COMPLETE")
+                    {
+                        //remove startup
+                        if (Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows\CurrentVersion\Run", "SCM", null) != null)
+                        {
+                            string keyPath = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Run";
+                            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(keyPath, true))
+                            {
+                                if (key != null)
+                                {
+                                    key.DeleteValue("SCM");
+                                }
+                            }
+                        }
+
+                        //ask restart
+                        if (MessageBox.Show("You must restart your system for configuration." + Environment.NewLine + "Click Yes to restart now or No if you plan to manually restart later.", "", MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button1) == DialogResult.Yes)
+                        {
+                            using (ManagementClass MC = new ManagementClass("Win32_OperatingSystem"))
+                            {
+                                MC.Scope.Options.EnablePrivileges = true;
+                                foreach (ManagementObject MO in MC.GetInstances())
+                                {
+                                    MO.InvokeMethod("Reboot", null, null);
+                                }
+                            }
+                        }
+                    }
+                }
+            }
+            catch
+            {
+
+            }
+        }
+    }
+}
