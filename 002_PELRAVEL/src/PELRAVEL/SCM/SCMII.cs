@@ -185,6 +185,7 @@ namespace PELRAVEL.SCM
                 // If the event source cannot be reached, the utility has nothing to listen to and
                 // closes.
                 System.Windows.Forms.Application.Exit();
+                return;
             }
             CreateNotifyIcon();
         }
@@ -199,6 +200,8 @@ namespace PELRAVEL.SCM
             }
 
             notifyIcon = new NotifyIcon(this.components);
+            // Mono's NotifyIcon leaves the container out; where it is already in, Add does nothing.
+            this.components.Add(notifyIcon);
             notifyIcon.Icon = this.Icon;
             notifyIcon.Text = "SCM";
 
