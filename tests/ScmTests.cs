@@ -33,11 +33,17 @@ namespace Tests
 
         public RunningScm(string P1ExecutePath = "", string P2ExecutePath = "")
         {
-            main = new Thread(() => typeof(SCMII).Assembly.EntryPoint.Invoke(null, null));
-            main.SetApartmentState(ApartmentState.STA);
-            main.Start();
+            main = StartMain();
             Form = WaitFor(() => Application.OpenForms.OfType<SCMII>().FirstOrDefault(f => !f.IsDisposed && NotifyIcon(f)?.Visible == true));
             Ui(() => { Form.P1ExecutePath = P1ExecutePath; Form.P2ExecutePath = P2ExecutePath; });
+        }
+
+        public static Thread StartMain()
+        {
+            var main = new Thread(() => typeof(SCMII).Assembly.EntryPoint.Invoke(null, null));
+            main.SetApartmentState(ApartmentState.STA);
+            main.Start();
+            return main;
         }
 
         public static T WaitFor<T>(Func<T> probe) where T : class
@@ -62,6 +68,8 @@ namespace Tests
             throw new TimeoutException("waited 10 s in vain");
         }
 
+        public static void Until(Func<bool> condition) => WaitFor(() => condition() ? "" : null);
+
         public static bool Ended(Thread thread) => thread.Join(10000);
 
         public void Key(int PELRAVELEvt) => File.AppendAllText(EventFile, "PELRAVEL_Event PELRAVELEvt=" + PELRAVELEvt + "\n");
@@ -71,8 +79,6 @@ namespace Tests
         public T Ui<T>(Func<T> function) => (T)Form.Invoke(function);
 
         private static object Field(SCMII form, string name) => typeof(SCMII).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
-
-        private object Field(string name) => Field(Form, name);
 
         public static NotifyIcon NotifyIcon(SCMII form) => (NotifyIcon)Field(form, "notifyIcon");
 
@@ -108,12 +114,11 @@ namespace Tests
 
         public static int Runs(string program) => File.Exists(program + ".ran") ? File.ReadAllLines(program + ".ran").Length : 0;
 
-        public static void WaitForRuns(string program, int runs) => WaitFor(() => Runs(program) >= runs ? "" : null);
 
         public void Exit()
         {
             // A dialog's handler must have ended first: Exit is not clicked inside a dialog's message loop.
-            WaitFor(() => Ui(() => (bool)Field("bool_P1Start") || (bool)Field("bool_P2Start")) ? null : "");
+            Until(() => Ui(() => !(bool)Field(Form, "bool_P1Start") && !(bool)Field(Form, "bool_P2Start")));
             ClickTrayMenu("E&xit");
             Assert.True(Ended(main));
         }
@@ -139,7 +144,7 @@ namespace Tests
             using (var scm = new RunningScm(P1ExecutePath: program))
             {
                 scm.Key(367);
-                RunningScm.WaitForRuns(program, 1);
+                RunningScm.Until(() => RunningScm.Runs(program) == 1);
             }
         }
 
@@ -155,12 +160,14 @@ namespace Tests
 
                 scm.Key(0x17F);
                 Assert.Equal("", RunningScm.Answer(RunningScm.OpenDialog<P2SettingWnd>(), program, "OK"));
-                RunningScm.WaitFor(() => scm.TrayMenu().Contains("&P2 Setting") ? "" : null);
+                RunningScm.Until(() => scm.TrayMenu().SequenceEqual(new[] { "&P2 Setting", "E&xit" }));
+                // Kept across restarts: read again from the user's settings file.
+                var settings = (ApplicationSettingsBase)typeof(SCMII).Assembly.GetType("SCM.Properties.Settings").GetProperty("Default").GetValue(null);
+                scm.Ui(() => settings.Reload());
                 Assert.Equal(program, scm.Form.P2ExecutePath);
-                Assert.Equal(new[] { "&P2 Setting", "E&xit" }, scm.TrayMenu());
 
                 scm.Key(127);
-                RunningScm.WaitForRuns(program, 1);
+                RunningScm.Until(() => RunningScm.Runs(program) == 1);
             }
         }
 
@@ -172,7 +179,7 @@ namespace Tests
             {
                 scm.Key(111);
                 RunningScm.Answer(RunningScm.OpenDialog<P1SettingWnd>(), program, "OK");
-                RunningScm.WaitFor(() => scm.TrayMenu().Contains("&P1 Setting") ? "" : null);
+                RunningScm.Until(() => scm.TrayMenu().Contains("&P1 Setting"));
 
                 scm.ClickTrayMenu("&P1 Setting");
                 Assert.Equal(program, RunningScm.Answer(RunningScm.OpenDialog<P1SettingWnd>(), "", "Cancel"));
@@ -190,9 +197,9 @@ namespace Tests
             {
                 scm.Key(111);
                 scm.Key(112);
-                scm.Key(128);
+                scm.Key(0x1FF);
                 scm.Key(127);
-                RunningScm.WaitForRuns(program, 1);
+                RunningScm.Until(() => RunningScm.Runs(program) == 1);
                 Thread.Sleep(500);
                 Assert.Equal(1, RunningScm.Runs(program));
                 Assert.Empty(Application.OpenForms.OfType<SettingWnd>());
@@ -229,10 +236,7 @@ namespace Tests
             Environment.SetEnvironmentVariable("WMI_EVENTS", null);
             try
             {
-                var main = new Thread(() => typeof(SCMII).Assembly.EntryPoint.Invoke(null, null));
-                main.SetApartmentState(ApartmentState.STA);
-                main.Start();
-                Assert.True(RunningScm.Ended(main));
+                Assert.True(RunningScm.Ended(RunningScm.StartMain()));
             }
             finally
             {
