@@ -15,7 +15,8 @@ namespace CloseSCM
                 {
                     //close program
                     Process[] myproc = Process.GetProcesses();
-                    foreach (Process proc in myproc) { if (proc.ProcessName == "SCM") { proc.CloseMainWindow(); proc.Kill(); } }
+                    // A process that ends meanwhile (under Mono, CloseMainWindow already ends it) is passed over.
+                    foreach (Process proc in myproc) { try { if (proc.ProcessName == "SCM") { proc.CloseMainWindow(); proc.Kill(); } } catch { } }
                     if (args[0] == "-install")
                     {
                         //fix service

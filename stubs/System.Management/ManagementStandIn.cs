@@ -53,7 +53,7 @@ namespace System.Management
             EventClassName = words[Array.FindIndex(words, w => w.Equals("FROM", StringComparison.OrdinalIgnoreCase)) + 1];
         }
 
-        public string EventClassName { get; }
+        internal string EventClassName { get; }
     }
 
     public class ManagementBaseObject
