@@ -95,7 +95,7 @@ namespace System.Management
         public void Stop()
         {
             stopped = true;
-            if (reader != null && reader != Thread.CurrentThread)
+            if (reader != null)
             {
                 reader.Join();
             }
