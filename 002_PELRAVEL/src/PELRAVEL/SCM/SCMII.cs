@@ -249,10 +249,15 @@ namespace PELRAVEL.SCM
 
             P2MenuItem.Click += ((object sender, System.EventArgs e) =>
             {
-                P2SettingWnd.P2ExecutePath = global::SCM.Properties.Settings.Default.P2ExecutePath;
-                P2SettingWnd SettingDelegated = new P2SettingWnd();
-                SettingDelegated.SetP2ExecutePath = new P2SettingWnd.P2SettingDelegateMethod(SetP2ExecutePath);
-                SettingDelegated.Show();
+                if (!this.bool_P2Start)
+                {
+                    this.bool_P2Start = true;
+                    P2SettingWnd.P2ExecutePath = global::SCM.Properties.Settings.Default.P2ExecutePath;
+                    P2SettingWnd SettingDelegated = new P2SettingWnd();
+                    SettingDelegated.SetP2ExecutePath = new P2SettingWnd.P2SettingDelegateMethod(SetP2ExecutePath);
+                    SettingDelegated.ShowDialog();
+                    this.bool_P2Start = false;
+                }
             });
 
             notifyIcon.ContextMenu = FCM;
