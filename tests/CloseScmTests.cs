@@ -23,13 +23,7 @@ namespace Tests
         }
 
         // CloseSCM's Main, run as the installer runs it, on a thread of its own: -remove may ask a question.
-        private static Thread CloseScm(string argument)
-        {
-            var main = new Thread(() => Assembly.Load("CloseSCM").EntryPoint.Invoke(null, new object[] { new[] { argument } }));
-            main.SetApartmentState(ApartmentState.STA);
-            main.Start();
-            return main;
-        }
+        private static Thread CloseScm(string argument) => RunningScm.StartMain(Assembly.Load("CloseSCM").EntryPoint, new object[] { new[] { argument } });
 
         // Answers the restart question and returns what CloseSCM printed meanwhile.
         private static string Answer(Thread closeScm, string answer)

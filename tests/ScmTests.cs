@@ -33,14 +33,15 @@ namespace Tests
 
         public RunningScm(string P1ExecutePath = "", string P2ExecutePath = "")
         {
-            main = StartMain();
+            main = StartMain(typeof(SCMII).Assembly.EntryPoint);
             Form = WaitFor(() => Application.OpenForms.OfType<SCMII>().FirstOrDefault(f => !f.IsDisposed && NotifyIcon(f)?.Visible == true));
             Ui(() => { Form.P1ExecutePath = P1ExecutePath; Form.P2ExecutePath = P2ExecutePath; });
         }
 
-        public static Thread StartMain()
+        // A program's Main, run on an STA thread of its own, as the program itself runs it.
+        public static Thread StartMain(MethodInfo entryPoint, object[] args = null)
         {
-            var main = new Thread(() => typeof(SCMII).Assembly.EntryPoint.Invoke(null, null));
+            var main = new Thread(() => entryPoint.Invoke(null, args));
             main.SetApartmentState(ApartmentState.STA);
             main.Start();
             return main;
@@ -236,7 +237,7 @@ namespace Tests
             Environment.SetEnvironmentVariable("WMI_EVENTS", null);
             try
             {
-                Assert.True(RunningScm.Ended(RunningScm.StartMain()));
+                Assert.True(RunningScm.Ended(RunningScm.StartMain(typeof(SCMII).Assembly.EntryPoint)));
             }
             finally
             {
