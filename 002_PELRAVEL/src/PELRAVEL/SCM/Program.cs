@@ -18,12 +18,12 @@ namespace PELRAVEL.SCM
         [STAThread]
         static void Main()
         {
-            bool NotSCMOnly;
-            // Named mutex in the session-local namespace. NotSCMOnly is true only for the process
+            bool SCMOnly;
+            // Named mutex in the session-local namespace. SCMOnly is true only for the process
             // that created it.
-            var mutex = new System.Threading.Mutex(true, "Local\\MSISCM", out NotSCMOnly);
+            var mutex = new System.Threading.Mutex(true, "Local\\MSISCM", out SCMOnly);
 
-            if (!NotSCMOnly)
+            if (!SCMOnly)
             {
                 // A second instance signals the running one and exits without touching settings.
                 PostMessageToSCMShowWindow();
