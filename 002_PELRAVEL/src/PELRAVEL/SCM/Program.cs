@@ -69,12 +69,9 @@ namespace PELRAVEL.SCM
             IntPtr WHandle = NativeMethod.FindWindow(null, "SCM");
             if (WHandle != System.IntPtr.Zero)
             {
-                int hWnd = WHandle.ToInt32();
                 // The same string yields the same message id in every process.
                 int msg = NativeMethod.RegisterWindowMessage("ShowWindow");
-                int wParam = 0;
-                IntPtr lParam = IntPtr.Zero;
-                NativeMethod.PostMessage(hWnd, msg, wParam, lParam.ToInt32());
+                NativeMethod.PostMessage(WHandle.ToInt32(), msg, 0, 0);
             }
         }
     }

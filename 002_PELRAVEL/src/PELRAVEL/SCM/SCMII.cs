@@ -268,10 +268,9 @@ namespace PELRAVEL.SCM
         {
             //detect PELRAVELEvt
 
-            var anyText = e.NewEvent;
             // Runs on a WMI thread. BeginInvoke moves the work to the UI thread, which owns the
             // dialogs and the tray menu.
-            int WMIEvent = int.Parse(anyText["PELRAVELEvt"].ToString());
+            int WMIEvent = int.Parse(e.NewEvent["PELRAVELEvt"].ToString());
             this.BeginInvoke(new System.Action(() => WMIEventMath(WMIEvent)));
         }
 
