@@ -5,7 +5,6 @@ using System.Windows.Forms;
 using System.Threading;
 using System.IO;
 using System.Windows;
-using System.Windows.Media.Media3D;
 using WPFOSD;
 
 namespace PELRAVEL.SCM
