@@ -205,9 +205,9 @@ namespace PELRAVEL.SCM
             notifyIcon.Icon = this.Icon;
             notifyIcon.Text = "SCM";
 
-            ContextMenu FCM = new ContextMenu();
+            ContextMenu TrayContextMenu = new ContextMenu();
 
-            MenuItem FMMenuItem = new MenuItem("E&xit");
+            MenuItem ExitMenuItem = new MenuItem("E&xit");
             MenuItem P1MenuItem = new MenuItem("&P1 Setting");
             MenuItem P2MenuItem = new MenuItem("&P2 Setting");
 
@@ -215,19 +215,19 @@ namespace PELRAVEL.SCM
             // itself opens the dialog.
             if (!String.IsNullOrWhiteSpace(global::SCM.Properties.Settings.Default.P1ExecutePath))
             {
-                FCM.MenuItems.Add(P1MenuItem); 
+                TrayContextMenu.MenuItems.Add(P1MenuItem); 
             }
 
             if (!String.IsNullOrWhiteSpace(global::SCM.Properties.Settings.Default.P2ExecutePath))
             {
-                FCM.MenuItems.Add(P2MenuItem); 
+                TrayContextMenu.MenuItems.Add(P2MenuItem); 
             }
 
 
-            FCM.MenuItems.Add(FMMenuItem);
+            TrayContextMenu.MenuItems.Add(ExitMenuItem);
 
             //notifyIcon2ContextMenu
-            FMMenuItem.Click += ((object sender, System.EventArgs e) =>
+            ExitMenuItem.Click += ((object sender, System.EventArgs e) =>
             {
                 this.Close();
             });
@@ -260,7 +260,7 @@ namespace PELRAVEL.SCM
                 }
             });
 
-            notifyIcon.ContextMenu = FCM;
+            notifyIcon.ContextMenu = TrayContextMenu;
             notifyIcon.Visible = true;
         }
 
