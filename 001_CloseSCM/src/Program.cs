@@ -14,9 +14,8 @@ namespace CloseSCM
                 if (args.Length > 0)
                 {
                     //close program
-                    Process[] myproc = Process.GetProcesses();
                     // A process that ends meanwhile (under Mono, CloseMainWindow already ends it) is passed over.
-                    foreach (Process proc in myproc) { try { if (proc.ProcessName == "SCM") { proc.CloseMainWindow(); proc.Kill(); } } catch { } }
+                    foreach (Process proc in Process.GetProcesses()) { try { if (proc.ProcessName == "SCM") { proc.CloseMainWindow(); proc.Kill(); } } catch { } }
                     if (args[0] == "-install")
                     {
                         //fix service
