@@ -21,16 +21,16 @@ namespace CloseSCM
                         //fix service
                         if (Registry.GetValue(@"HKEY_LOCAL_MACHINE\SYSTEM\CurrentControlSet\Services\Micro Star SCM", "ImagePath", null) != null)
                         {
-                            var dir = Registry.GetValue(@"HKEY_LOCAL_MACHINE\SYSTEM\CurrentControlSet\Services\Micro Star SCM", "ImagePath", null).ToString();
-                            if (dir.Substring(0, 1) != "\"")
+                            var imagePath = Registry.GetValue(@"HKEY_LOCAL_MACHINE\SYSTEM\CurrentControlSet\Services\Micro Star SCM", "ImagePath", null).ToString();
+                            if (imagePath.Substring(0, 1) != "\"")
                             {
-                                dir = "\"" + dir;
+                                imagePath = "\"" + imagePath;
                             }
-                            if (dir.Substring(dir.Length - 1, 1) != "\"")
+                            if (imagePath.Substring(imagePath.Length - 1, 1) != "\"")
                             {
-                                dir += "\"";
+                                imagePath += "\"";
                             }
-                            Registry.SetValue(@"HKEY_LOCAL_MACHINE\SYSTEM\CurrentControlSet\Services\Micro Star SCM", "ImagePath", dir, RegistryValueKind.String);
+                            Registry.SetValue(@"HKEY_LOCAL_MACHINE\SYSTEM\CurrentControlSet\Services\Micro Star SCM", "ImagePath", imagePath, RegistryValueKind.String);
                         }
 
                         //add startup
